@@ -14,18 +14,21 @@ namespace PclInstaller.Tests
     // 每个 JOBS.md 里的任务一个测试，再加上它们依赖的出错分支
     public class JobTests : IDisposable
     {
+        private readonly string _appData =
+            Path.Combine(Path.GetTempPath(), "PclInstaller.Tests." + Guid.NewGuid().ToString("N"));
+
         public JobTests()
         {
             // Under Mono the application-data folder follows XDG_CONFIG_HOME, so the agreement
             // record goes to a temporary place instead of the user's own.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-                Path.Combine(Path.GetTempPath(), "PclInstaller.Tests." + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
         }
 
         public void Dispose()
         {
             File.Delete(Core.ConfigPath());
             Core.UninstallOwnData(true, true);
+            if (Directory.Exists(_appData)) Directory.Delete(_appData, true);
         }
 
         private static T[] ControlsOf<T>(Form form) where T : Control
