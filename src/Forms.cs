@@ -435,15 +435,18 @@ namespace PclInstaller
                     // deleted.
                     return;
                 }
-                // The message shown afterwards comes only from this call. The ini deletion below
-                // adds nothing to it.
-                string msg = Core.UninstallOwnData(true, true);
+                // The message shown afterwards comes from this call. The ini deletion below adds
+                // to it only when it fails.
+                string msg     = Core.UninstallOwnData(true, true);
+                string iniPath = Core.ConfigPath();
                 try
                 {
-                    string iniPath = Core.ConfigPath();
                     if (File.Exists(iniPath)) File.Delete(iniPath);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    msg = msg.TrimEnd() + "\r\n无法删除 .ini 配置：" + iniPath + "（" + ex.Message + "）";
+                }
                 MessageBox.Show(this, msg, "已清除",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             };
