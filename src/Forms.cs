@@ -236,44 +236,44 @@ namespace PclInstaller
                 // writes this original string, not the CRLF-normalized copy shown in the box.
                 string src = Core.LoadEmbeddedSource();
 
-                var label2      = new Label();
-                label2.Text     = src.Length > 0
+                var hint      = new Label();
+                hint.Text     = src.Length > 0
                     ? "下面是本程序的内置源代码（共 " + src.Length + " 个字符）。你可以直接看、也可以“保存为文件”。"
                     : "这个版本没有内置源代码。";
-                label2.Location = new Point(12, 10);
-                label2.AutoSize = true;
+                hint.Location = new Point(12, 10);
+                hint.AutoSize = true;
                 // Caps the label at the client width minus both 12 px margins (820 - 24 = 796), so
                 // long text wraps instead of running past the window.
-                label2.MaximumSize = new Size(ClientSize.Width - 24, 0);
-                Controls.Add(label2);
+                hint.MaximumSize = new Size(ClientSize.Width - 24, 0);
+                Controls.Add(hint);
 
             // 多行只读文本框（支持全选复制，宽度够就不换行）
-            var boxe        = new TextBox();
-            boxe.Multiline   = true;
-            boxe.ReadOnly    = true;
+            var body        = new TextBox();
+            body.Multiline   = true;
+            body.ReadOnly    = true;
             // No wrapping, so code lines keep their layout; ScrollBars.Both gives horizontal
             // scrolling for long lines.
-            boxe.WordWrap    = false;
-            boxe.ScrollBars  = ScrollBars.Both;
-            boxe.HideSelection = true;
-            boxe.Font        = new Font(PickMonoFont(), 9.0f);
-            boxe.Text        = src.Replace("\r\n", "\n").Replace("\n", "\r\n");
-            boxe.SelectionStart  = 0;
-            boxe.SelectionLength = 0;
-            boxe.Location    = new Point(12, label2.Bottom + 8);
-            boxe.Anchor      = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            Controls.Add(boxe);
+            body.WordWrap    = false;
+            body.ScrollBars  = ScrollBars.Both;
+            body.HideSelection = true;
+            body.Font        = new Font(PickMonoFont(), 9.0f);
+            body.Text        = src.Replace("\r\n", "\n").Replace("\n", "\r\n");
+            body.SelectionStart  = 0;
+            body.SelectionLength = 0;
+            body.Location    = new Point(12, hint.Bottom + 8);
+            body.Anchor      = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            Controls.Add(body);
 
             // 保存按钮
-            var reopen       = new Button();
-            reopen.Text      = "保存为文件";
-            reopen.Size      = new Size(120, 32);
-            reopen.Location  = new Point(12, ClientSize.Height - 44);
-            reopen.Anchor    = AnchorStyles.Bottom | AnchorStyles.Left;
+            var btnSave       = new Button();
+            btnSave.Text      = "保存为文件";
+            btnSave.Size      = new Size(120, 32);
+            btnSave.Location  = new Point(12, ClientSize.Height - 44);
+            btnSave.Anchor    = AnchorStyles.Bottom | AnchorStyles.Left;
             // With an empty source there is nothing to save, so the button stays disabled and the
             // label explains why.
-            reopen.Enabled   = src.Length > 0;
-            reopen.Click    += (s, e) =>
+            btnSave.Enabled   = src.Length > 0;
+            btnSave.Click    += (s, e) =>
             {
                 SaveFileDialog dlg = new SaveFileDialog();
                 dlg.FileName   = "PCL一键安装助手-源代码.cs";
@@ -291,7 +291,7 @@ namespace PclInstaller
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             };
-            Controls.Add(reopen);
+            Controls.Add(btnSave);
 
             var btnClose       = new Button();
             btnClose.Text      = "关闭";
@@ -304,7 +304,7 @@ namespace PclInstaller
             CancelButton   = btnClose;
             ActiveControl  = btnClose;
 
-            boxe.Size = new Size(ClientSize.Width - 24, btnClose.Top - 8 - boxe.Top);
+            body.Size = new Size(ClientSize.Width - 24, btnClose.Top - 8 - body.Top);
             }
         }
 
@@ -317,12 +317,12 @@ namespace PclInstaller
             {
                 try
                 {
-                    Font f2 = new Font(name, 9.0f);
+                    Font probe = new Font(name, 9.0f);
                     // When a family is missing, Font quietly substitutes another one instead of
                     // throwing. Only a matching Name proves the candidate font is installed.
-                    bool resolved = string.Equals(f2.Name, name, StringComparison.OrdinalIgnoreCase);
+                    bool resolved = string.Equals(probe.Name, name, StringComparison.OrdinalIgnoreCase);
                     // Only the family name is needed, so the probe font is released at once.
-                    f2.Dispose();
+                    probe.Dispose();
                     if (resolved) return name;
                 }
                 catch { }
