@@ -220,32 +220,31 @@ namespace PclInstaller
         public SourceForm()
         {
             string _defaultFont = Core.PickFontFamily();
-            {
-                Text          = "源代码（C# 单文件，就是本程序全部代码）";
-                ClientSize    = new Size(820, 600);
-                StartPosition = FormStartPosition.CenterParent;
-                FormBorderStyle = FormBorderStyle.Sizable;
-                MinimizeBox   = false;
-                MaximizeBox   = true;   // 源代码很长，允许最大化看整段
-                MinimumSize   = new Size(520, 360);
-                Font          = new Font(_defaultFont, 9.5f);
-                AutoScaleMode  = AutoScaleMode.Dpi;
-                AutoScaleDimensions = new SizeF(96f, 96f);
+            Text          = "源代码（C# 单文件，就是本程序全部代码）";
+            ClientSize    = new Size(820, 600);
+            StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.Sizable;
+            MinimizeBox   = false;
+            MaximizeBox   = true;   // 源代码很长，允许最大化看整段
+            MinimumSize   = new Size(520, 360);
+            Font          = new Font(_defaultFont, 9.5f);
+            AutoScaleMode  = AutoScaleMode.Dpi;
+            AutoScaleDimensions = new SizeF(96f, 96f);
 
-                // Loaded once and used for the label, the text box and the save button. The save
-                // writes this original string, not the CRLF-normalized copy shown in the box.
-                string src = Core.LoadEmbeddedSource();
+            // Loaded once and used for the label, the text box and the save button. The save
+            // writes this original string, not the CRLF-normalized copy shown in the box.
+            string src = Core.LoadEmbeddedSource();
 
-                var hint      = new Label();
-                hint.Text     = src.Length > 0
-                    ? "下面是本程序的内置源代码（共 " + src.Length + " 个字符）。你可以直接看、也可以“保存为文件”。"
-                    : "这个版本没有内置源代码。";
-                hint.Location = new Point(12, 10);
-                hint.AutoSize = true;
-                // Caps the label at the client width minus both 12 px margins (820 - 24 = 796), so
-                // long text wraps instead of running past the window.
-                hint.MaximumSize = new Size(ClientSize.Width - 24, 0);
-                Controls.Add(hint);
+            var hint      = new Label();
+            hint.Text     = src.Length > 0
+                ? "下面是本程序的内置源代码（共 " + src.Length + " 个字符）。你可以直接看、也可以“保存为文件”。"
+                : "这个版本没有内置源代码。";
+            hint.Location = new Point(12, 10);
+            hint.AutoSize = true;
+            // Caps the label at the client width minus both 12 px margins (820 - 24 = 796), so
+            // long text wraps instead of running past the window.
+            hint.MaximumSize = new Size(ClientSize.Width - 24, 0);
+            Controls.Add(hint);
 
             // 多行只读文本框（支持全选复制，宽度够就不换行）
             var body        = new TextBox();
@@ -305,7 +304,6 @@ namespace PclInstaller
             ActiveControl  = btnClose;
 
             body.Size = new Size(ClientSize.Width - 24, btnClose.Top - 8 - body.Top);
-            }
         }
 
         private static string PickMonoFont()
