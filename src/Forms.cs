@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace PclInstaller
 {
-    #region 薄界面（新增）
+    #region 薄界面
     // 第一次打开时（或想重看）看的用户协议
     public class AgreementForm : Form
     {
